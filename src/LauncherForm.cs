@@ -227,6 +227,7 @@ namespace MageLauncher
             try
             {
                 LaunchResult result = await service.RunAsync(progress, _cts.Token).ConfigureAwait(true);
+                await Task.Yield(); // progress reports still queued on the UI thread run first, not over the result
                 if (result.Success)
                 {
                     _statusLabel.ForeColor = Color.FromArgb(146, 205, 106);

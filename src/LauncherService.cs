@@ -29,6 +29,34 @@ namespace MageLauncher
         public bool RunAsAdmin { get; set; }
     }
 
+    [DataContract]
+    internal sealed class UpdateManifest
+    {
+        [DataMember(Name = "version")]
+        public string Version { get; set; }
+
+        [DataMember(Name = "notes")]
+        public string Notes { get; set; }
+
+        [DataMember(Name = "exeUrl")]
+        public string ExeUrl { get; set; }
+
+        [DataMember(Name = "exeSha256")]
+        public string ExeSha256 { get; set; }
+
+        [DataMember(Name = "packageUrl")]
+        public string PackageUrl { get; set; }
+
+        [DataMember(Name = "packageSha256")]
+        public string PackageSha256 { get; set; }
+
+        [DataMember(Name = "packageType")]
+        public string PackageType { get; set; }
+
+        [DataMember(Name = "entryExe")]
+        public string EntryExe { get; set; }
+    }
+
     internal sealed class LaunchResult
     {
         private LaunchResult(bool success, string message, string remoteVersion, string notes)
