@@ -258,9 +258,11 @@ namespace MageLauncher
             string extractedExePath = Path.Combine(tempRoot, targetExeName);
             string targetExePath = Path.Combine(_baseDir, targetExeName);
             Directory.CreateDirectory(tempRoot);
+            Directory.CreateDirectory(Path.GetDirectoryName(downloadPath));
             string backupRoot = Path.Combine(_baseDir, "_backup");
             Directory.CreateDirectory(backupRoot);
             string backupExePath = Path.Combine(backupRoot, targetExeName + "." + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".bak");
+            Directory.CreateDirectory(Path.GetDirectoryName(backupExePath));
 
             try
             {
