@@ -141,6 +141,7 @@ namespace MageLauncher
             }
             catch (Exception ex)
             {
+                cancellationToken.ThrowIfCancellationRequested();
                 return LaunchCurrent(appExeName, "manifest 다운로드 실패: " + ex.Message, null, null, runAsAdmin);
             }
 
@@ -324,6 +325,7 @@ namespace MageLauncher
             catch
             {
                 TryRollbackSingleExe(targetExePath, backupExePath);
+                cancellationToken.ThrowIfCancellationRequested();
                 return false;
             }
             finally
@@ -366,7 +368,7 @@ namespace MageLauncher
                     {
                         continue;
                     }
-                    if (string.Equals(item.FullName, targetExeName, StringComparison.OrdinalIgnoreCase))
+                    if (string.Equals(item.FullName.Replace('\\', '/'), targetExeName.Replace('\\', '/'), StringComparison.OrdinalIgnoreCase))
                     {
                         entry = item;
                         break;

@@ -86,8 +86,10 @@ namespace MageLauncher.Tests
             Assert.True(GameStarted());
         }
 
-        [Fact]
-        public async Task UpdateByZipPackageFindsTheExeByItsFileName()
+        [Theory]
+        [InlineData("", "Mage.exe")]
+        [InlineData(",\"entryExe\":\"bin\\\\Mage.exe\"", "bin\\Mage.exe")]
+        public async Task UpdateByZipPackageFindsTheExeByItsFileNameOrEntryPath(string entryJson, string target)
         {
             using (MemoryStream zip = new MemoryStream())
             {
@@ -98,12 +100,12 @@ namespace MageLauncher.Tests
                 }
                 _served["/game.zip"] = zip.ToArray();
             }
-            Serve("{\"exeSha256\":\"" + GameSha + "\",\"packageUrl\":\"" + _url + "game.zip\",\"packageSha256\":\"" + Sha256(_served["/game.zip"]) + "\"}");
+            Serve("{\"exeSha256\":\"" + GameSha + "\",\"packageUrl\":\"" + _url + "game.zip\",\"packageSha256\":\"" + Sha256(_served["/game.zip"]) + "\"" + entryJson + "}");
 
             LaunchResult result = await RunAsync();
 
             Assert.Equal("업데이트 완료.", result.Message);
-            Assert.Equal(GameSha, Sha256(File.ReadAllBytes(GamePath)));
+            Assert.Equal(GameSha, Sha256(File.ReadAllBytes(Path.Combine(_baseDir, target))));
             Assert.True(GameStarted());
         }
 
