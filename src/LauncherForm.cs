@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -308,7 +309,7 @@ namespace MageLauncher
         {
             try
             {
-                Icon icon = Icon.ExtractAssociatedIcon(System.Windows.Forms.Application.ExecutablePath);
+                Icon icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath);
                 if (icon != null)
                 {
                     return icon;
@@ -321,8 +322,8 @@ namespace MageLauncher
 
             try
             {
-                string iconPath = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Mage.ico");
-                if (System.IO.File.Exists(iconPath))
+                string iconPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Mage.ico");
+                if (File.Exists(iconPath))
                 {
                     using (Icon loadedIcon = new Icon(iconPath))
                     {
