@@ -447,10 +447,10 @@ namespace MageLauncher
                                 {
                                     percent = 85;
                                 }
-                                double totalRead_mb = totalRead / 1048576.0;
-                                double totalLength_mb = totalLength.Value / 1048576.0;
+                                double totalReadMb = totalRead / 1048576.0;
+                                double totalLengthMb = totalLength.Value / 1048576.0;
                                 progress.Report(new LauncherProgress(
-                                    string.Format("파일 다운로드 중... {0:F1}MB / {1:F1}MB", totalRead_mb, totalLength_mb),
+                                    string.Format("파일 다운로드 중... {0:F1}MB / {1:F1}MB", totalReadMb, totalLengthMb),
                                     percent));
                             }
                             else
