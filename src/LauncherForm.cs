@@ -296,8 +296,7 @@ namespace MageLauncher
 
             if (!string.IsNullOrWhiteSpace(notes))
             {
-                string normalized = NormalizeNewlines(notes.Trim());
-                _notesTextBox.Text = normalized;
+                _notesTextBox.Text = NormalizeNewlines(notes.Trim());
             }
             else if (string.IsNullOrWhiteSpace(_notesTextBox.Text) || _notesTextBox.Text == "노트 없음")
             {
